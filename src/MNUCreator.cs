@@ -132,7 +132,7 @@ namespace MNUFileCreator
                     RibbonRowPanel spaceRowPanel = null;
                     // This second row panel sits next to spaceRowPanel in the same row. The
                     // rotation buttons go here and the other buttons go in spaceRowPanel.
-                    RibbonRowPanel spaceRowhPanelOOO = null;
+                    RibbonRowPanel spaceRotationRowPanel = null;
 
                     // ################################################## Ribbon ###################################################################
                     // We only need one tab, so we reuse the CaldeVioler tab
@@ -190,8 +190,8 @@ namespace MNUFileCreator
                         spaceRowPanel = new RibbonRowPanel(spacePanel);
                         row1.Items.Add(spaceRowPanel);
 
-                        spaceRowhPanelOOO = new RibbonRowPanel(spacePanel);
-                        row1.Items.Add(spaceRowhPanelOOO);
+                        spaceRotationRowPanel = new RibbonRowPanel(spacePanel);
+                        row1.Items.Add(spaceRotationRowPanel);
                     }
 
 
@@ -257,10 +257,10 @@ namespace MNUFileCreator
                         CreateRibbonAndMenuButton(spaceRowPanel, spacePopMenu, spaceMacGroup, MACRO_SCROLL_ID, MACRO_SCROLL_Command, MACRO_SCROLL_Text, MACRO_SCROLL_Help, MACRO_SCROLL_Img);
 
                         // SC_Toggle_Rotation_Center
-                        CreateRibbonAndMenuButton(spaceRowhPanelOOO, spacePopMenu, spaceMacGroup, MACRO_ROTCENTER_ID, MACRO_ROTCENTER_Command, MACRO_ROTCENTER_Text, MACRO_ROTCENTER_Help, MACRO_ROTCENTER_Img);
+                        CreateRibbonAndMenuButton(spaceRotationRowPanel, spacePopMenu, spaceMacGroup, MACRO_ROTCENTER_ID, MACRO_ROTCENTER_Command, MACRO_ROTCENTER_Text, MACRO_ROTCENTER_Help, MACRO_ROTCENTER_Img);
 
                         // SC_Toggle_Rotation_Axis
-                        CreateRibbonAndMenuButton(spaceRowhPanelOOO, spacePopMenu, spaceMacGroup, MACRO_ROTAXIS_ID, MACRO_ROTAXIS_Command, MACRO_ROTAXIS_Text, MACRO_ROTAXIS_Help, MACRO_ROTAXIS_Img);
+                        CreateRibbonAndMenuButton(spaceRotationRowPanel, spacePopMenu, spaceMacGroup, MACRO_ROTAXIS_ID, MACRO_ROTAXIS_Command, MACRO_ROTAXIS_Text, MACRO_ROTAXIS_Help, MACRO_ROTAXIS_Img);
 
                         // SC_Toggle_Object_Move_Mode
                         CreateRibbonAndMenuButton(spaceRowPanel, spacePopMenu, spaceMacGroup, MACRO_MOVE_ID, MACRO_MOVE_Command, MACRO_MOVE_Text, MACRO_MOVE_Help, MACRO_MOVE_Img);
