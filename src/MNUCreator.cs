@@ -488,12 +488,10 @@ namespace MNUFileCreator
             Application.DocumentManager.MdiActiveDocument.SendStringToExecute(@"_cuiunload " + mainMenuGroupName + "\n", false, false, true);
             Application.DocumentManager.MdiActiveDocument.SendStringToExecute(@"_cuiload " + fullPath + "\n", false, false, true);
 
-            string strRIbbon = "RIBBON ";
-            string strMenubar = "MENUBAR 1\n";
             // RIBBON ends with a space instead of a newline. On the command line, a space submits
             // the command too.
-            Application.DocumentManager.MdiActiveDocument.SendStringToExecute(strRIbbon, false, false, true);
-            Application.DocumentManager.MdiActiveDocument.SendStringToExecute(strMenubar, false, false, true);
+            Application.DocumentManager.MdiActiveDocument.SendStringToExecute("RIBBON ", false, false, true);
+            Application.DocumentManager.MdiActiveDocument.SendStringToExecute("MENUBAR 1\n", false, false, true);
             Application.DocumentManager.MdiActiveDocument.SendStringToExecute(@"filedia 1 ", false, false, true);
         }
 
