@@ -558,12 +558,9 @@ namespace MNUFileCreator
                 sw.WriteLine("# AutoCAD commands file");
                 sw.WriteLine();
                 sw.WriteLine("[Modes]");
-                sw.WriteLine((
-                "None").PadRight(longest) + "= 1");
-                sw.WriteLine((
-                "2D Mode").PadRight(longest) + "= 2");
-                sw.WriteLine((
-                "3D Mode").PadRight(longest) + "= 3");
+                sw.WriteLine("None".PadRight(longest) + "= 1");
+                sw.WriteLine("2D Mode".PadRight(longest) + "= 2");
+                sw.WriteLine("3D Mode".PadRight(longest) + "= 3");
                 sw.WriteLine("");
                 sw.WriteLine("[MenuBar]");
                 foreach (var item in MainMenus)
